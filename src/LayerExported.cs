@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using ILayerGroup = Rendario.Applications.Perseus.Project.ILayerGroup;
 
 namespace Rendario.Applications.Perseus.LayerManager
 {

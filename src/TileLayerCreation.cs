@@ -6,6 +6,7 @@ using System.Windows.Media;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Project.Extension;
 using Rendario.Applications.SAL;
 using Rendario.Common;
 using Rendario.Common.Quantities;
@@ -13,7 +14,6 @@ using Rendario.Types;
 using Length = Rendario.Types.Length;
 using Point = System.Windows.Point;
 using Maps.Common.Extensions;
-using Maps.Common.Pyramid;
 using Maps.Common.Services;
 using Maps.Common.TilingMath;
 using Maps.Plugins.Data;
@@ -21,6 +21,7 @@ using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services.AnalyticsService;
 using Maps.Plugins.Services.AnalyticsService;
 using Angle = Rendario.Types.Angle;
+using ILayerGroup = Rendario.Applications.Perseus.Project.ILayerGroup;
 
 namespace Rendario.Applications.Perseus.LayerManager
 {
@@ -117,7 +118,7 @@ namespace Rendario.Applications.Perseus.LayerManager
                     var analyticsTemplate = AnalyticsService.Current.GetTemplate(template.Guid);
                     if (analyticsTemplate.IsTemplateEnabled)
                     {
-                        var analyticsDataset = tileLayer.Adapt().GetAnalyticsDataset();
+                        var analyticsDataset = tileLayer.CreateAdapter().GetAnalyticsDataset();
                         analyticsDataset.ApplyTemplate(analyticsTemplate);
                     }
                 }
@@ -182,10 +183,10 @@ namespace Rendario.Applications.Perseus.LayerManager
             if (cols > 0)
                 tileLayer.Columns = cols;
 
-            var pluginTileLayer = tileLayer.Adapt();
-            // Adapt is called on the template even when it is null; the plugin manager receives
+            var pluginTileLayer = tileLayer.CreateAdapter();
+            // CreateAdapter is called on the template even when it is null; the plugin manager receives
             // whatever that yields.
-            var pluginTileSetTemplate = template.Adapt();
+            var pluginTileSetTemplate = template.CreateAdapter();
 
             pluginTileLayerManager.OnCreateNewTileLayer(pluginTileLayer, pluginTileSetTemplate);
             // The template manager lookup uses Single, so exactly one ITileSetTemplateManager must
@@ -583,7 +584,7 @@ namespace Rendario.Applications.Perseus.LayerManager
             var bottomLeftPoint = new Point(westCoordinate, southCoordinate);
             var resultPolygon = new Point[] { leftTopPoint, rightTopPoint, bottomRightPoint, bottomLeftPoint };
 
-            var matrix = new Matrix();
+            var matrix = Matrix.Identity;
             matrix.RotateAt(-degreeRotation, originX, originY);
             matrix.Transform(resultPolygon);
 

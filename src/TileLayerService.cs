@@ -503,7 +503,7 @@ namespace Rendario.Applications.Perseus.LayerManager
             // unchanged.
             if (sourceLayer.TransformHistory.Count > 0)
             {
-                var redMatrix = new Matrix();
+                var redMatrix = Matrix.Identity;
                 redMatrix.Rotate(sourceLayer.LayerRotation.GetValue(AngleUnit.Degrees));
                 // The first point is one tile width along the layer's own x axis. It later yields
                 // the new rotation angle. The other four are the corners of the whole stitching
@@ -550,7 +550,7 @@ namespace Rendario.Applications.Perseus.LayerManager
 
                 // recalculate parameters to make stitching field cover granularity area
                 {
-                    var redMatrix2 = new Matrix();
+                    var redMatrix2 = Matrix.Identity;
                     // Undo the new rotation so the transformed corners lie axis-aligned. Their
                     // min/max then give width and height in the layer's own frame.
                     redMatrix2.Rotate(-layerCopy.LayerRotation.GetValue(AngleUnit.Degrees));
