@@ -58,7 +58,10 @@ namespace Rendario.Applications.Perseus.Project
         public Guid Guid { get; private set; } = Guid.NewGuid();
     }
 
-    public class LayerGroup : ILayerGroup, ICloneableLayer
+    /// <summary>
+    /// A group of layers; plug-ins name it by its Guid.
+    /// </summary>
+    public class LayerGroup : ILayerGroup, ICloneableLayer, Maps.Plugins.Interfaces.ILayerGroup
     {
         public Guid Guid { get; private set; } = Guid.NewGuid();
 
