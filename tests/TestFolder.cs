@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using LayerManager.Example;
+using Maps.Common.Utils;
+using Rendario.Applications.Perseus.Project;
 using Xunit;
 
 // MapsServices is one registry for the whole process: tests run one at a time.
@@ -18,6 +20,29 @@ namespace LayerManager.Tests
         protected StandInApplication Start(params string[] modes)
         {
             return new StandInApplication(Folder, modes.Length == 0 ? new[] { "SEM" } : modes);
+        }
+
+        /// <summary>
+        /// A template of the app's tile plug-in for the mode, not yet known to the service.
+        /// </summary>
+        protected static TileSetTemplate NewTemplate(StandInApplication app, string name, string mode = "SEM", bool isFactory = false)
+        {
+            return new TileSetTemplate
+            {
+                DisplayName = name, Mode = mode, IsFactory = isFactory,
+                TileLayer = new TileLayer(2, 3) { PluginGuid = app.TilePluginGuid }
+            };
+        }
+
+        protected static void WriteTemplate(string path, TileSetTemplate template)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var stream = new FileStream(path, FileMode.Create)) DataContractSerializer.Serialize(stream, template);
+        }
+
+        protected static TileSetTemplate ReadTemplate(string path)
+        {
+            using (var stream = File.OpenRead(path)) return DataContractSerializer.Deserialize<TileSetTemplate>(stream);
         }
 
         public void Dispose()
