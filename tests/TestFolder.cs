@@ -34,6 +34,16 @@ namespace LayerManager.Tests
             };
         }
 
+        /// <summary>
+        /// A 3 x 4 tile layer of the app's tile plug-in, in the project's first group.
+        /// </summary>
+        protected static TileLayer AddLayer(StandInApplication app, string name = "Grid")
+        {
+            var layer = new TileLayer(3, 4) { PluginGuid = app.TilePluginGuid, DisplayName = name };
+            app.Project.LayerGroups[0].Layers.Add(layer);
+            return layer;
+        }
+
         protected static void WriteTemplate(string path, TileSetTemplate template)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
