@@ -28,7 +28,7 @@ namespace LayerManager.Example
             Plugins.CurrentPlugin = TilePluginGuid;
             Plugins.Register(TilePluginGuid, TileLayerManager);
             Plugins.Register(TilePluginGuid, TemplateManager);
-            Plugins.Register(Guid.NewGuid(), ExternalTemplateManager);
+            Plugins.Register(ExternalPluginGuid, ExternalTemplateManager);
             Plugins.Register(AnnotationManager.PluginGuid, AnnotationManager);
 
             ConfigurationProvider = new StubConfigurationProvider(Path.Combine(workingFolder, "AppData"), "2.0");
@@ -54,6 +54,7 @@ namespace LayerManager.Example
         /// A plug-in keeps its Guid from run to run, so that its saved templates stay its own.
         /// </summary>
         public Guid TilePluginGuid { get; } = new Guid("5b0c3f4e-8a61-4d2e-9f27-1c6e0d9a7b13");
+        public Guid ExternalPluginGuid { get; } = new Guid("0e4d7a92-3c15-4b8f-a6d1-72f95be04c38");
         public StringWriter Log { get; } = new StringWriter();
         public StubMicroscope Microscope { get; }
         public StubPluginContainer Plugins { get; } = new StubPluginContainer();
