@@ -8,12 +8,11 @@ using Serializer = Maps.Common.Utils.DataContractSerializer;
 namespace Rendario.Applications.Perseus.StitchManager
 {
     /// <summary>
-    /// What stitching knows of a tile layer: its channels and its tiles with their images.
+    /// What stitching knows of a tile layer: its tiles with their images.
     /// </summary>
     [DataContract]
     public class StitchingDataStore
     {
-        [DataMember] public List<ChannelDefinition> ChannelDefinitions { get; set; } = new List<ChannelDefinition>();
         [DataMember] public List<TileData> Tiles { get; set; } = new List<TileData>();
     }
 
@@ -38,11 +37,10 @@ namespace Rendario.Applications.Perseus.StitchManager
         }
 
         /// <summary>
-        /// Brings the store up to the layer's current channels and tiles and writes it.
+        /// Brings the store up to the layer's current tiles and writes it.
         /// </summary>
         public static void SaveTileLayerStitchData(TileLayer tileLayer, StitchingDataStore store, string projectLocation)
         {
-            store.ChannelDefinitions = tileLayer.ChannelDefinitions.ToList();
             store.Tiles = tileLayer.Tiles.Cast<TileData>().ToList();
             var location = tileLayer.GetTilesLocation(projectLocation);
             Directory.CreateDirectory(location);
