@@ -150,6 +150,26 @@ namespace LayerManager.Tests
         }
 
         [Fact]
+        public void ImportTemplates_ThatFailsAfterTheBackup_RestoresTheBackedUpTemplates()
+        {
+            var app = Start();
+            app.Service.Initialize(app.Plugins);
+            var imported = NewTemplate(app, "Imported");
+            var path = Path.Combine(Folder, "templates.xml");
+            app.Service.AddTemplate(imported);
+            app.Service.ExportTemplates(path, false);
+            app.Service.RemoveTemplate(imported);
+            var mine = NewTemplate(app, "Mine");
+            app.Service.AddTemplate(mine);
+            Directory.CreateDirectory(Path.Combine(app.TemplatesFolder, $"{imported.Guid}.gridx"));
+
+            Assert.ThrowsAny<System.Exception>(() => app.Service.ImportTemplates(path));
+
+            Assert.Equal(new[] { "Default", "Mine" }, app.Service.Templates.Select(t => t.DisplayName).OrderBy(n => n));
+            Assert.Equal("Mine", ReadTemplate(Path.Combine(app.TemplatesFolder, $"{mine.Guid}.gridx")).DisplayName);
+        }
+
+        [Fact]
         public void ExportTemplates_WithoutOverwrite_LeavesAnExistingFile()
         {
             var app = Start();
