@@ -41,7 +41,7 @@ namespace Maps.Common.Various
             }
             finally
             {
-                Finished?.Invoke(this, new DirectoryCopyFinishedEventArgs(cancelled));
+                Finished?.Invoke(this, new DirectoryCopyFinishedEventArgs());
             }
 
             return !cancelled;
@@ -67,11 +67,5 @@ namespace Maps.Common.Various
 
     public class DirectoryCopyFinishedEventArgs : EventArgs
     {
-        public DirectoryCopyFinishedEventArgs(bool cancelled)
-        {
-            Cancelled = cancelled;
-        }
-
-        public bool Cancelled { get; }
     }
 }

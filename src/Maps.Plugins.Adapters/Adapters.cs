@@ -43,8 +43,6 @@ namespace Maps.Plugins.Adapters
                 this.tileLayer = tileLayer;
             }
 
-            public Guid Guid => tileLayer.Guid;
-
             public Guid PluginGuid => tileLayer.PluginGuid;
 
             public IAnalyticsDataset GetAnalyticsDataset() => tileLayer.AnalyticsDataset;
@@ -58,8 +56,6 @@ namespace Maps.Plugins.Adapters
             }
 
             public TileSetTemplate Template { get; }
-
-            public Guid Guid => Template.Guid;
 
             public string Mode => Template.Mode;
 

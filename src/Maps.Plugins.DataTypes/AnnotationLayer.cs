@@ -15,7 +15,5 @@ namespace Maps.Plugins.DataTypes
         }
 
         public Guid Guid => layer.Guid;
-
-        public string DisplayName => layer.DisplayName;
     }
 }

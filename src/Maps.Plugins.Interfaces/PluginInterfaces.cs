@@ -27,8 +27,6 @@ namespace Maps.Plugins.Interfaces
     /// </summary>
     public interface ITileLayer
     {
-        Guid Guid { get; }
-
         Guid PluginGuid { get; }
 
         IAnalyticsDataset GetAnalyticsDataset();
@@ -39,8 +37,6 @@ namespace Maps.Plugins.Interfaces
     /// </summary>
     public interface ITileSetTemplate
     {
-        Guid Guid { get; }
-
         string Mode { get; }
 
         ITileLayer TileLayer { get; }
