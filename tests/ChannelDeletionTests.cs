@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using LayerManager.Example;
+using Maps.Common.Types;
+using Maps.Plugins.Data;
 using Rendario.Applications.Perseus.ImagePyramidManager;
 using Rendario.Applications.Perseus.LayerManager;
 using Rendario.Applications.Perseus.Project;
@@ -83,6 +85,37 @@ namespace LayerManager.Tests
         }
 
         [Fact]
+        public void AChannelOfACircleMaskedLayer_WhoseOutsideTilesHaveNoFiles_IsDeleted()
+        {
+            var circle = app.Service.CreateNewTileLayer(new TileLayerCreationParameters
+            {
+                Width = new Length(0.5e-3), Height = new Length(0.5e-3), AreaRotation = new Angle(0), CoverBounds = true
+            });
+            circle.MaskShape = MaskShape.Circle;
+            circle.ChannelDefinitions.AddRange(Enumerable.Range(0, 3).Select(i => new ChannelDefinition()));
+            var definitions = circle.ChannelDefinitions.ToList();
+            var location = circle.GetTilesLocation(app.Project.FileSystemLocation);
+            var acquired = circle.Tiles.Cast<TileData>().Where(tile => tile.Queued).ToList();
+            string Pyramid(int channel) => PerseusImagePyramidManager.GetPyramidLocation(app.Project, circle, channel);
+            for (var c = 0; c < 3; c++)
+            {
+                foreach (var tile in acquired) WriteFile(Path.Combine(location, tile.GetImageFilename(c, 0, 0)), definitions[c].Guid.ToString());
+                if (c < 2) WriteFile(Path.Combine(Pyramid(c), "level0"), definitions[c].Guid.ToString());
+            }
+
+            new MultiChannelPreprocessParameters { Channels = { "p0", "p1", "p2" } }.WriteToFile(Pyramid(-1));
+
+            Assert.True(new TileLayerChannelDeleter(app.Project, circle, definitions[1]).Run());
+
+            Assert.Equal((6u, 6u, 32), (circle.Rows, circle.Columns, acquired.Count));
+            Assert.Equal(2 * 32, Directory.GetFiles(location, "*.tif").Length);
+            Assert.All(acquired, tile => Assert.Equal(definitions[2].Guid.ToString(), File.ReadAllText(Path.Combine(location, tile.GetImageFilename(1, 0, 0)))));
+            Assert.Equal(new[] { Pyramid(0) }, Directory.GetDirectories(Pyramid(-1)));
+            Assert.Equal(new[] { "p0", "p2" }, MultiChannelPreprocessParameters.ReadFromFile(Pyramid(-1)).Channels);
+            Assert.Equal(new[] { definitions[0], definitions[2] }, circle.ChannelDefinitions);
+        }
+
+        [Fact]
         public void Run_ReportsStartProgressAndEnd_WithTheViewerSuspended()
         {
             var deleter = new TileLayerChannelDeleter(app.Project, layer, channels[2]);
@@ -125,7 +158,10 @@ namespace LayerManager.Tests
         [Fact]
         public void AFileCommandThatFails_EndsTheRunWithAnIOException_ThatTheServiceLogs()
         {
-            File.Delete(Path.Combine(layer.GetTilesLocation(app.Project.FileSystemLocation), Images(2).Last()));
+            // A file where channel 1's pyramid folder was: channel 2's folder cannot move there.
+            var pyramid = PerseusImagePyramidManager.GetPyramidLocation(app.Project, layer, 1);
+            Directory.Delete(pyramid, true);
+            File.WriteAllText(pyramid, "");
 
             app.Service.DeleteChannelInTileLayer(layer, channels[1]);
 

@@ -81,7 +81,10 @@ namespace Maps.Common.Utils
             this.target = target;
         }
 
-        public override void Execute() => File.Move(source, target);
+        public override void Execute()
+        {
+            if (File.Exists(source)) File.Move(source, target);
+        }
     }
 
     public class FileSystemDeleteDirCommand : FileSystemCommand
@@ -110,6 +113,9 @@ namespace Maps.Common.Utils
             this.target = target;
         }
 
-        public override void Execute() => Directory.Move(source, target);
+        public override void Execute()
+        {
+            if (Directory.Exists(source)) Directory.Move(source, target);
+        }
     }
 }
