@@ -98,9 +98,9 @@ namespace Rendario.Applications.Perseus.LayerManager
                     var clonedLayer = clonableLayer.Clone(sourceProject, targetProject, parentGroup, dirCopier);
                     if (clonedLayer is LayerGroup clonedGroup)
                     {
-                        // Cloned groups are matched against the target by display name, not by
-                        // Guid.
-                        var existingLayer = targetProject.FindLayer(clonedGroup.DisplayName);
+                        // Cloned groups are matched against the target's groups by display name,
+                        // not by Guid.
+                        var existingLayer = targetProject.FindLayer(clonedGroup.DisplayName) as LayerGroup;
                         if (existingLayer == null)
                         {
                             if (parentGroup != null)
@@ -132,8 +132,11 @@ namespace Rendario.Applications.Perseus.LayerManager
                     // layers.
                     CopyHistogram(targetProject, clonableLayer, clonedLayer, histogramService);
 
-                    // For a layer that is not a TileLayer, the as casts yield null and are passed
-                    // to the adapters as they are.
+                    // Each tile layer goes to the first manager that serves it; a layer that is not a
+                    // TileLayer has no manager to tell.
+                    foundManagerForLayer = clonableLayer is TileLayer sourceTileLayer
+                        ? tileLayerManagerList.FirstOrDefault(manager => manager.CanServe(sourceTileLayer.CreateAdapter()))
+                        : null;
                     foundManagerForLayer?.OnExportLayer(Adapters.CreateAdapter(clonableLayer as TileLayer), Adapters.CreateAdapter(clonedLayer as TileLayer), configurationProvider);
                     percentage += layerPerctentage;
                     OnProgressChanged(percentage);
@@ -215,9 +218,8 @@ namespace Rendario.Applications.Perseus.LayerManager
                 if (layer is TileLayer tileLayer)
                 {
                     var tileLayerAdapter = tileLayer.CreateAdapter();
-                    // The first manager that can serve the layer is kept in a field, and
-                    // ExportLayers later calls it. After the loop, the field holds the manager of
-                    // the last tile layer checked.
+                    // The first manager that can serve the layer is the one asked; ExportLayers
+                    // finds it again for each layer it exports.
                     foundManagerForLayer = tileLayerManagerList.FirstOrDefault(
                         manager =>
                         {
@@ -301,9 +303,10 @@ namespace Rendario.Applications.Perseus.LayerManager
 
             // Pops the outermost source ancestor, so the loop in FindTargetGroup continues from
             // its child. The root is matched by display name, while nested groups are matched by
-            // Guid.
+            // Guid. A layer of that name that is no group does not match; the group is then
+            // found by Guid, as a copy made for an earlier layer of this export may be renamed.
             LayerGroup? rootParent = nestedParentStack.Pop();
-            var foundRootLayerGroup = targetProject.FindLayer(rootParent.DisplayName);
+            var foundRootLayerGroup = targetProject.FindLayer(rootParent.DisplayName) as LayerGroup ?? targetProject.FindLayer(rootParent.Guid) as LayerGroup;
             if (foundRootLayerGroup == null)
             {
                 var uniqueName = targetProject.GetUniqueLayerName(targetProject.GetCurrentLayerGroup(), rootParent.DisplayName, true, null);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using LayerManager.Example;
+using LayerManager.Stubs;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Services;
 using Rendario.Applications.Perseus.LayerManager;
@@ -89,15 +90,47 @@ namespace LayerManager.Tests
         }
 
         [Fact]
-        public void AClonedGroupWhoseNameTheTargetHas_IsSkipped()
+        public void ARootGroupWhoseNameATargetTileLayerHas_IsCreatedInTheTarget()
         {
-            var group = new LayerGroup { DisplayName = "Existing" };
-            app.Project.LayerGroups.Add(group);
+            target.LayerGroups[0].Layers.Add(new TileLayer(1, 1) { DisplayName = "Root" });
+            inner.Layers.Remove(first);
+            root.Layers.Add(first);
 
-            var result = exporter.ExportLayers(app.Project, target, new List<ILayer> { group }, app.Histograms);
+            var result = exporter.ExportLayers(app.Project, target, new List<ILayer> { first, second }, app.Histograms);
 
             Assert.Equal(State.Success, result.Result);
-            Assert.NotEqual(group.Guid, Assert.Single(target.LayerGroups).Guid);
+            var rootCopy = target.LayerGroups[1];
+            Assert.Same(rootCopy, target.FindParentLayer(target.FindLayer(first.Guid)));
+            Assert.Same(rootCopy, target.FindParentLayer(target.FindParentLayer(target.FindLayer(second.Guid))));
+        }
+
+        [Fact]
+        public void EachExportedTileLayer_IsHandedToTheManagerThatServesIt()
+        {
+            var otherManager = new StubTileLayerManager(Guid.NewGuid());
+            app.Plugins.Register(otherManager.PluginGuid, otherManager);
+            first.PluginGuid = otherManager.PluginGuid;
+
+            new LayerExporter(app.Plugins.GetServices<ITileLayerManager>()).ExportLayers(app.Project, target, new List<ILayer> { first, second }, app.Histograms);
+
+            Assert.Equal(new[] { "OnExportLayer" }, otherManager.Calls);
+            Assert.Equal(new[] { "OnExportLayer" }, app.TileLayerManager.Calls);
+        }
+
+        [Fact]
+        public void AClonedGroupWhoseNameATargetGroupHas_IsSkipped()
+        {
+            var group = new LayerGroup { DisplayName = "Existing" };
+            var tiles = new LayerGroup { DisplayName = "Tiles" };
+            target.LayerGroups[0].Layers.Add(new TileLayer(1, 1) { DisplayName = "Tiles" });
+            app.Project.LayerGroups.Add(group);
+            app.Project.LayerGroups.Add(tiles);
+
+            var result = exporter.ExportLayers(app.Project, target, new List<ILayer> { group, tiles }, app.Histograms);
+
+            Assert.Equal(State.Success, result.Result);
+            Assert.Equal(new[] { tiles.Guid, target.LayerGroups[1].Guid }, target.LayerGroups.Select(g => g.Guid));
+            Assert.NotEqual(group.Guid, target.LayerGroups[1].Guid);
         }
 
         [Fact]
