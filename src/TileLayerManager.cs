@@ -501,7 +501,7 @@ namespace Rendario.Applications.Perseus.LayerManager
             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
             try
             {
-                using (FileStream stream = new FileStream(fullPath, FileMode.Open))
+                using (FileStream stream = new FileStream(fullPath, FileMode.Open, FileAccess.Read))
                 {
                     // Int32.MaxValue lifts the serializer's item-count limit so large tile sets
                     // can be read. Object references are preserved, so shared objects in the
@@ -599,6 +599,7 @@ namespace Rendario.Applications.Perseus.LayerManager
         public TileLayer ImportGrid(LayerGroup targetGroup, string fullPath)
         {
             TileSetTemplate template = LoadTemplate(fullPath);
+            if (template == null) throw new TemplateFileLoadFailedException();
             return ImportTileLayerFromTemplate(targetGroup, template);
         }
 

@@ -883,7 +883,7 @@ namespace Rendario.Applications.Perseus.LayerManager
             List<TileSetTemplate> templates;
             try
             {
-                using (var stream = new FileStream(templateFile, FileMode.Open))
+                using (var stream = new FileStream(templateFile, FileMode.Open, FileAccess.Read))
                 {
                     templates = DataContractSerializer.Deserialize<List<TileSetTemplate>>(stream);
                 }
@@ -954,7 +954,7 @@ namespace Rendario.Applications.Perseus.LayerManager
             TileSetTemplate template = null;
             try
             {
-                using (var stream = new FileStream(fullPath, FileMode.Open))
+                using (var stream = new FileStream(fullPath, FileMode.Open, FileAccess.Read))
                 {
                     template = DataContractSerializer.Deserialize<TileSetTemplate>(stream);
                 }
@@ -1061,9 +1061,8 @@ namespace Rendario.Applications.Perseus.LayerManager
 
         public TileLayer ImportGrid(ILayerGroup targetGroup, string fullPath)
         {
-            var template = LoadTemplate(fullPath);
-            // If the file cannot be read, LoadTemplate returns null and that null is passed on
-            // here.
+            // LoadTemplate returns null for a file that cannot be read as a template.
+            var template = LoadTemplate(fullPath) ?? throw new TemplateFileLoadFailedException();
             return ImportTileLayerFromTemplate(targetGroup, template);
         }
 
@@ -1236,7 +1235,7 @@ namespace Rendario.Applications.Perseus.LayerManager
 
             try
             {
-                using (var stream = new FileStream(defaultTemplateFilename, FileMode.Open))
+                using (var stream = new FileStream(defaultTemplateFilename, FileMode.Open, FileAccess.Read))
                 {
                     // The stored map replaces the in-memory one. On a read error the previous,
                     // initially empty, map is kept.

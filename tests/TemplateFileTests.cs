@@ -189,6 +189,18 @@ namespace LayerManager.Tests
         }
 
         [Fact]
+        public void ImportGrid_OfAFileThatIsNoGrid_ThrowsALoadError()
+        {
+            var app = Start();
+            app.Service.Initialize(app.Plugins);
+            var path = Path.Combine(Folder, "broken.gridx");
+            File.WriteAllText(path, "no grid");
+
+            Assert.Throws<TemplateFileLoadFailedException>(() => app.Service.ImportGrid(app.Project.LayerGroups[0], path));
+            Assert.Empty(app.Project.LayerGroups[0].Layers);
+        }
+
+        [Fact]
         public void ExportedGrid_IsImportedIntoAGroupOfAnotherProject()
         {
             var app = Start();
