@@ -235,6 +235,7 @@ namespace Rendario.Applications.Perseus.LayerManager
 
 				// wait for finish
 				fileSystemManipulatorFinished.WaitOne();
+				fileSystemManipulatorFinished.Dispose();
 
 				// throw if there had been an exception during in file system manipulator
 				if (fileSystemManipulatorException != null)
