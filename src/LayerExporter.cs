@@ -27,7 +27,7 @@ namespace Rendario.Applications.Perseus.LayerManager
 
         private double percentage;
 
-        private double layerPerctentage;
+        private double layerPercentage;
 
         private bool cancelled;
 
@@ -73,7 +73,7 @@ namespace Rendario.Applications.Perseus.LayerManager
             // Each layer's share of the 100 % bar. For example, 4 layers give 25 each. An empty
             // list divides by zero in double arithmetic, which yields infinity rather than
             // throwing.
-            layerPerctentage = 100d / layersToExport.Count();
+            layerPercentage = 100d / layersToExport.Count();
 
             if (!CanExportLayers(targetProject, layersToExport))
             {
@@ -138,7 +138,7 @@ namespace Rendario.Applications.Perseus.LayerManager
                         ? tileLayerManagerList.FirstOrDefault(manager => manager.CanServe(sourceTileLayer.CreateAdapter()))
                         : null;
                     foundManagerForLayer?.OnExportLayer(Adapters.CreateAdapter(clonableLayer as TileLayer), Adapters.CreateAdapter(clonedLayer as TileLayer), configurationProvider);
-                    percentage += layerPerctentage;
+                    percentage += layerPercentage;
                     OnProgressChanged(percentage);
                 }
                 finally
@@ -324,7 +324,7 @@ namespace Rendario.Applications.Perseus.LayerManager
             }
             else
             {
-                rootParent = foundRootLayerGroup as LayerGroup;
+                rootParent = foundRootLayerGroup;
             }
 
             return rootParent;
@@ -426,7 +426,7 @@ namespace Rendario.Applications.Perseus.LayerManager
         {
             // Adds the in-layer clone progress to the completed layers. For example, with 2 of 4
             // layers done (50) and the clone at 40, this reports 50 + 0.40 * 25 = 60.
-            OnProgressChanged(percentage + e.Data / 100d * layerPerctentage);
+            OnProgressChanged(percentage + e.Data / 100d * layerPercentage);
         }
 
         #endregion
