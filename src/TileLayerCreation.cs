@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
@@ -199,7 +198,7 @@ namespace Rendario.Applications.Perseus.LayerManager
             // accepts the new layer.
             if (template != null && pluginTileSetManager.OnCreateTileLayer(pluginTileLayer, pluginTileSetTemplate))
             {
-                foreach (var externalPluginParameter in (Dictionary<Guid, object>)template.ExternalPluginParameters)
+                foreach (var externalPluginParameter in template.ExternalPluginParameters)
                 {
                     pluginContainer.GetService<IExternalTileSetTemplateManager>(externalPluginParameter.Key)
                                    ?.ApplyTemplateToTileSet(pluginTileLayer, externalPluginParameter.Value);
@@ -215,9 +214,8 @@ namespace Rendario.Applications.Perseus.LayerManager
             // and the requested one.
             if (size == null)
             {
-                var temp = new SizeLength(tileLayer.TotalHfw, tileLayer.TotalVfw);
                 rotation = Angle.Empty;
-                totalSize = GetAreaSize_IncludingRotation(tileLayer.Origin, temp, rotation);
+                totalSize = GetAreaSize_IncludingRotation(tileLayer.Origin, new SizeLength(tileLayer.TotalHfw, tileLayer.TotalVfw), rotation);
             }
             else
             {
@@ -494,10 +492,8 @@ namespace Rendario.Applications.Perseus.LayerManager
         /// </summary>
         internal void GetRowsAndColsForSize(TileLayer tileLayer, SizeLength totalSize, out uint rows, out uint cols)
         {
-            var cols_nr = StagePositioning.GetTileCount(tileLayer.TileHfw, totalSize.Width, tileLayer.OverlapHorizontal);
-            var rows_nr = StagePositioning.GetTileCount(tileLayer.TileVfw, totalSize.Height, tileLayer.OverlapVertical);
-            rows = rows_nr;
-            cols = cols_nr;
+            cols = StagePositioning.GetTileCount(tileLayer.TileHfw, totalSize.Width, tileLayer.OverlapHorizontal);
+            rows = StagePositioning.GetTileCount(tileLayer.TileVfw, totalSize.Height, tileLayer.OverlapVertical);
         }
 
         /// <summary>
@@ -573,7 +569,6 @@ namespace Rendario.Applications.Perseus.LayerManager
         // retruns coordinates in an array starting left-top and then in clockwise order
         private Point[] GetRegionCorners(double rotation, double originX, double originY, double width, double height)
         {
-            var degreeRotation = rotation;
             var westCoordinate = originX - width / 2;
             var eastCoordinate = originX + width / 2;
             var northCoordinate = originY + height / 2;
@@ -585,7 +580,7 @@ namespace Rendario.Applications.Perseus.LayerManager
             var resultPolygon = new Point[] { leftTopPoint, rightTopPoint, bottomRightPoint, bottomLeftPoint };
 
             var matrix = Matrix.Identity;
-            matrix.RotateAt(-degreeRotation, originX, originY);
+            matrix.RotateAt(-rotation, originX, originY);
             matrix.Transform(resultPolygon);
 
             return resultPolygon;
