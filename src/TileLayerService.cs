@@ -58,7 +58,6 @@ namespace Rendario.Applications.Perseus.LayerManager
         private IMicroscopeManager activeMicroscopeManager => application.ActiveMicroscopeManager;
         private IProjectService projectService => MapsServices.GetService<IProjectService>();
         private ITileSetTemplateManager activeTemplateManager => pluginContainer.GetCurrentService<ITileSetTemplateManager>();
-        private IAnalyticsService analyticsService => MapsServices.GetService<IAnalyticsService>();
 
         private string LegacyTemplatesPath => Path.Combine(configurationProvider.AppDataFullPath,
             TemplatesDir);
@@ -386,7 +385,7 @@ namespace Rendario.Applications.Perseus.LayerManager
         {
             var counter = 1;
             var templateName = name;
-            var templateDict = Templates.GroupBy(t => t.Mode).Select(g => g)
+            var templateDict = Templates.GroupBy(t => t.Mode)
                 .ToDictionary(g => g.Key, g => g.ToList());
             // The loop only runs while templates exist for the current mode; with none, the name
             // is returned unchanged. Names compare without regard to case. Example: "New template"
@@ -503,8 +502,8 @@ namespace Rendario.Applications.Perseus.LayerManager
             // unchanged.
             if (sourceLayer.TransformHistory.Count > 0)
             {
-                var redMatrix = Matrix.Identity;
-                redMatrix.Rotate(sourceLayer.LayerRotation.GetValue(AngleUnit.Degrees));
+                var rotationMatrix = Matrix.Identity;
+                rotationMatrix.Rotate(sourceLayer.LayerRotation.GetValue(AngleUnit.Degrees));
                 // The first point is one tile width along the layer's own x axis. It later yields
                 // the new rotation angle. The other four are the corners of the whole stitching
                 // field around the origin, all pre-rotated by the source rotation.
@@ -516,7 +515,7 @@ namespace Rendario.Applications.Perseus.LayerManager
                     new Point(sourceLayer.TotalHfw.RawValue/2, sourceLayer.TotalVfw.RawValue/2),
                     new Point(-sourceLayer.TotalHfw.RawValue/2, sourceLayer.TotalVfw.RawValue/2),
                 };
-                redMatrix.Transform(ptsTile);
+                rotationMatrix.Transform(ptsTile);
 
                 // transform history records in stage coordinates
                 var transMatrix = sourceLayer.TransformHistory.Aggregate();
@@ -550,11 +549,11 @@ namespace Rendario.Applications.Perseus.LayerManager
 
                 // recalculate parameters to make stitching field cover granularity area
                 {
-                    var redMatrix2 = Matrix.Identity;
+                    var inverseRotationMatrix = Matrix.Identity;
                     // Undo the new rotation so the transformed corners lie axis-aligned. Their
                     // min/max then give width and height in the layer's own frame.
-                    redMatrix2.Rotate(-layerCopy.LayerRotation.GetValue(AngleUnit.Degrees));
-                    redMatrix2.Transform(ptx);
+                    inverseRotationMatrix.Rotate(-layerCopy.LayerRotation.GetValue(AngleUnit.Degrees));
+                    inverseRotationMatrix.Transform(ptx);
 
                     // Only the four corners (indices 2 to 5) bound the field; the origin and the
                     // one-tile point are left out of the extent.
@@ -585,7 +584,7 @@ namespace Rendario.Applications.Perseus.LayerManager
                         }
                     }
 
-                    var actualWidht = maxx - minx; // stage width = sites*hfw - div*hfw 
+                    var actualWidth = maxx - minx; // stage width = sites*hfw - div*hfw 
                     var actualHeight = maxy - miny;
 
                     // Nominal stage width of the grid: each column after the first adds only the
@@ -594,12 +593,12 @@ namespace Rendario.Applications.Perseus.LayerManager
                     var nominalWidth = layerCopy.TileHfw.RawValue * (layerCopy.Columns - (layerCopy.Columns - 1) * layerCopy.OverlapHorizontal.RawValue / 100);
                     // The column count changes only when the transformed width differs from the
                     // nominal one by more than 0.1 %, so rounding noise keeps the original count.
-                    if (Math.Abs(actualWidht - nominalWidth) > 0.001 * nominalWidth)
+                    if (Math.Abs(actualWidth - nominalWidth) > 0.001 * nominalWidth)
                     {
                         // Inverse of the nominal width formula, rounded up so the grid covers the
                         // transformed area. Example: actual width 1000, HFW 100, overlap 10 %
                         // gives ceil((1000 - 10) / 90) = 11 columns.
-                        var newColumns = (int)Math.Ceiling((actualWidht - layerCopy.TileHfw.RawValue * layerCopy.OverlapHorizontal.RawValue / 100) / (layerCopy.TileHfw.RawValue * (1 - layerCopy.OverlapHorizontal.RawValue / 100)));
+                        var newColumns = (int)Math.Ceiling((actualWidth - layerCopy.TileHfw.RawValue * layerCopy.OverlapHorizontal.RawValue / 100) / (layerCopy.TileHfw.RawValue * (1 - layerCopy.OverlapHorizontal.RawValue / 100)));
                         layerCopy.Columns = (uint)newColumns;
                     }
 
@@ -634,7 +633,7 @@ namespace Rendario.Applications.Perseus.LayerManager
 
         private void CopyAnalyticsDataset(ITileLayer copy, ITileLayer original)
         {
-            if (analyticsService.IsAvailable && original.GetAnalyticsDataset() != null)
+            if (AnalyticsService.IsAvailable && original.GetAnalyticsDataset() != null)
             {
                 var originalAnalyticsDataset = original.GetAnalyticsDataset();
                 var copyAnalyticsDataset = copy.GetAnalyticsDataset();
@@ -1244,7 +1243,7 @@ namespace Rendario.Applications.Perseus.LayerManager
             }
             catch (Exception ex)
             {
-                Rendario.Applications.Perseus.LayerManager.Properties.Log.Error("Error trying to save out default tempaltes for holders.", ex);
+                Log.Error("Error trying to save out default tempaltes for holders.", ex);
             }
         }
     }
