@@ -718,11 +718,8 @@ namespace Rendario.Applications.Perseus.LayerManager
         /// </summary>
         private void GetRowsAndColsForSize(TileLayer tileLayer, SizeLength totalSize, out uint rows, out uint cols)
         {
-            uint x = StagePositioning.GetTileCount(tileLayer.TileHfw, totalSize.Width, tileLayer.OverlapHorizontal);
-            uint y = StagePositioning.GetTileCount(tileLayer.TileVfw, totalSize.Height, tileLayer.OverlapVertical);
-
-            rows = y;
-            cols = x;
+            cols = StagePositioning.GetTileCount(tileLayer.TileHfw, totalSize.Width, tileLayer.OverlapHorizontal);
+            rows = StagePositioning.GetTileCount(tileLayer.TileVfw, totalSize.Height, tileLayer.OverlapVertical);
         }
 
         private void ResizeTileSet(TileLayer tileLayer, SizeLength totalFieldSize, PerseusProject perseusProject, ITileLayerManager tileLayerManager)
